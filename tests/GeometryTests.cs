@@ -58,14 +58,13 @@ namespace Autodesk.Geometry3D.Tests
         }
 
         [Test]
-        [ExpectedException()]
         public void TestMeshFailure2()
         {
             // No points and two indices, which is not a whole triangle, must make the constructor
             // throw.
             var points = new Vector3[] { };
             var indices = new int[2];
-            new TriMesh(points.ToIArray(), indices.ToIArray());
+            Assert.Catch(() => new TriMesh(points.ToIArray(), indices.ToIArray()));
         }   
 
         [Test]
