@@ -18,7 +18,7 @@ namespace Autodesk.Geometry3D
 
         internal IntPtr Handle { get; }
 
-        public bool FindClosestHit { get; }
+        internal bool FindClosestHit { get; }
     }
 
     /// <summary>

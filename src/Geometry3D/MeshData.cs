@@ -113,7 +113,7 @@ namespace Autodesk.Geometry3D
         /// <summary>
         /// The channels of all the given mesh data, those of the same name joined with Concatenate.
         /// </summary>
-        public static MeshData Combine(IArray<MeshData> meshData) =>
+        internal static MeshData Combine(IArray<MeshData> meshData) =>
             new MeshData(meshData.ToEnumerable()
                 .SelectMany(d => d.Channels.ToEnumerable())
                 .GroupBy(c => c.Name)
