@@ -23,22 +23,22 @@ namespace Autodesk.Geometry3D.Tests
         private IArray<Vector3> CreateVerticalBox(int nrows, float width, float height)
         {
             var s = ImmutableArray.RangeInclusiveFloat(nrows, 0, height);
-            var vec2Points = new List<IArray<Vector3>>();
+            var rows = new List<IArray<Vector3>>();
 
             // Reversing puts the highest z first, so row 0 is the top ring.
             foreach(var zCoord in s.ToEnumerable().Reverse())
             {
-                var vec1Points = new List<Vector3>
+                var row = new List<Vector3>
                 {
                     new Vector3(width / 2, width / 2, zCoord),
                     new Vector3(-width / 2, width / 2, zCoord),
                     new Vector3(-width / 2, -width / 2, zCoord),
                     new Vector3(width / 2, -width / 2, zCoord)
                 };
-                vec2Points.Add(vec1Points.ToIArray());
+                rows.Add(row.ToIArray());
             }
 
-            return ImmutableArray.Flatten(vec2Points.ToIArray());
+            return ImmutableArray.Flatten(rows.ToIArray());
         }
 
         private IArray<Vector3> CreateVerticalCylinder(int nrows, int ncols, float length, float radius)
@@ -47,19 +47,19 @@ namespace Autodesk.Geometry3D.Tests
             // An exclusive range keeps 2π out of t, so the last column does not duplicate the
             // column at angle 0.
             var t = ImmutableArray.RangeExclusiveFloat(ncols, 0, (float)(2 * Math.PI));
-            var vec2Points = new List<IArray<Vector3>>();
+            var rows = new List<IArray<Vector3>>();
 
             foreach(var zCoord in s.ToEnumerable())
             {
-                var vec1Points = new List<Vector3>();
+                var row = new List<Vector3>();
                 foreach (var theta in t.ToEnumerable())
                 {
-                    vec1Points.Add(new Vector3(radius * (float)Math.Cos(theta), radius * (float)Math.Sin(theta), zCoord));
+                    row.Add(new Vector3(radius * (float)Math.Cos(theta), radius * (float)Math.Sin(theta), zCoord));
                 }
-                vec2Points.Add(vec1Points.ToIArray());
+                rows.Add(row.ToIArray());
             }
 
-            return ImmutableArray.Flatten(vec2Points.ToIArray());
+            return ImmutableArray.Flatten(rows.ToIArray());
         }
 
         private IArray<Vector3> CreateHorizontalCylinder(int nrows, int ncols, float length, float radius)
@@ -68,16 +68,16 @@ namespace Autodesk.Geometry3D.Tests
             // the axis, so rows go around the cylinder and columns go along it.
             var s = ImmutableArray.RangeInclusiveFloat(ncols, 0, length);
             var t = ImmutableArray.RangeExclusiveFloat(nrows, 0, (float)(2 * Math.PI));
-            var vec2Points = new List<IArray<Vector3>>();
+            var rows = new List<IArray<Vector3>>();
 
             foreach (var angle in t.ToEnumerable())
             {
-                var vec1Points = s.ToEnumerable().Select(x =>  new Vector3(x, radius * (float)Math.Cos(angle), radius * (float)Math.Sin(angle)))
+                var row = s.ToEnumerable().Select(x =>  new Vector3(x, radius * (float)Math.Cos(angle), radius * (float)Math.Sin(angle)))
                                                 .ToList();
-                vec2Points.Add(vec1Points.ToIArray());
+                rows.Add(row.ToIArray());
             }
 
-            return ImmutableArray.Flatten(vec2Points.ToIArray());
+            return ImmutableArray.Flatten(rows.ToIArray());
         }
 
         [Test]
@@ -205,7 +205,7 @@ namespace Autodesk.Geometry3D.Tests
             direction = Vector3.Normalize(direction - origin);
 
             /// Generate the ray.
-            var wrapRowRay = new Ray(origin, direction);
+            var wrapColumnRay = new Ray(origin, direction);
 
             EmbreeApiWrapper embree = EmbreeApiWrapper.Instance;
             embree.InitEmbreeUsage();
@@ -216,7 +216,7 @@ namespace Autodesk.Geometry3D.Tests
             if (result.Item2 >= 0)
             {
                 /// Use ray.
-                var intersection = Utilities.FaceRayIntersectionsHelper(scene, ImmutableArray.Create(wrapRowRay))[0];
+                var intersection = Utilities.FaceRayIntersectionsHelper(scene, ImmutableArray.Create(wrapColumnRay))[0];
 
                 /// Check to make sure we have a valid end point.
                 Assert.IsTrue(intersection.IsValidHit);
@@ -224,7 +224,7 @@ namespace Autodesk.Geometry3D.Tests
                 var faceNormal = mesh.GetFace(intersection.FaceId).Normal;
 
                 //Asserts that the ray is coming from outside the mesh.
-                Assert.IsTrue(Vector3.Dot(wrapRowRay.Direction, faceNormal) >= 0);
+                Assert.IsTrue(Vector3.Dot(wrapColumnRay.Direction, faceNormal) >= 0);
             }
 
             embree.DestroyScene(scene);
@@ -251,7 +251,7 @@ namespace Autodesk.Geometry3D.Tests
             direction = Vector3.Normalize(direction - origin);
 
             /// Generate the ray.
-            var wrapRowRay = new Ray(origin, direction);
+            var wrapColumnRay = new Ray(origin, direction);
 
             EmbreeApiWrapper embree = EmbreeApiWrapper.Instance;
             embree.InitEmbreeUsage();
@@ -264,21 +264,21 @@ namespace Autodesk.Geometry3D.Tests
             if (result.Item2 >= 0)
             {
                 /// Use ray.
-                var intersection = Utilities.FaceRayIntersectionsHelper(scene, ImmutableArray.Create(wrapRowRay))[0];
+                var intersection = Utilities.FaceRayIntersectionsHelper(scene, ImmutableArray.Create(wrapColumnRay))[0];
 
                 /// Check to make sure we do not have a valid end point.
                 Assert.IsFalse(intersection.IsValidHit);
 
                 /// Reverse direction and try again to make sure that the 
                 /// intersection point we can hit is the one we expect.
-                wrapRowRay = new Ray(origin, Vector3.Negate(direction));
+                wrapColumnRay = new Ray(origin, Vector3.Negate(direction));
 
-                intersection = Utilities.FaceRayIntersectionsHelper(scene, ImmutableArray.Create(wrapRowRay))[0];
+                intersection = Utilities.FaceRayIntersectionsHelper(scene, ImmutableArray.Create(wrapColumnRay))[0];
 
                 var faceNormal = mesh.GetFace(intersection.FaceId).Normal;
 
                 //Asserts that the ray is coming from outside the mesh.
-                Assert.IsTrue(Vector3.Dot(wrapRowRay.Direction, faceNormal) >= 0);
+                Assert.IsTrue(Vector3.Dot(wrapColumnRay.Direction, faceNormal) >= 0);
             }
 
             embree.DestroyScene(scene);
