@@ -293,14 +293,14 @@ namespace Autodesk.Geometry3D.Tests
 			Assert.AreEqual( types1.Count, types2.Count );
 			for( int i = 0; i < types1.Count; i++ )
 				Assert.AreEqual( types1[i], types2[i] );
-			var indices = s1.MaterialIDs;
-			var indices_2 = s2.MaterialIDs;
+			var materialIDs1 = s1.MaterialIDs;
+			var materialIDs2 = s2.MaterialIDs;
 			// Material IDs must exist once per segment, and the check on s1 makes that hold for
 			// both splines once the counts match.
-			Assert.AreEqual( s1.SegmentCount, indices.Count );
-			Assert.AreEqual( indices.Count, indices_2.Count );
-			for( int i = 0; i < indices.Count; i++ )
-				Assert.AreEqual( indices[i], indices_2[i] );
+			Assert.AreEqual( s1.SegmentCount, materialIDs1.Count );
+			Assert.AreEqual( materialIDs1.Count, materialIDs2.Count );
+			for( int i = 0; i < materialIDs1.Count; i++ )
+				Assert.AreEqual( materialIDs1[i], materialIDs2[i] );
 		}
 
 		[Test]
@@ -372,9 +372,9 @@ namespace Autodesk.Geometry3D.Tests
 				var knotA_first = knots_and_controls.First().First();
 				var sample_first = samples.First();
 				Assert.LessOrEqual( Vector3.Distance( knotA_first, sample_first ), FLOAT_TOLERANCE, "Sample_Spline_Segments - first sample is not equivalent to the spline's first knot." );
-				var knotZ_first = knots_and_controls.Last().Last();
+				var knotZ_last = knots_and_controls.Last().Last();
 				var sample_last = samples.Last();
-				Assert.LessOrEqual( Vector3.Distance( knotZ_first, sample_last ), FLOAT_TOLERANCE, "Sample_Spline_Segments - last sample is not equivalent to the spline's last knot." );
+				Assert.LessOrEqual( Vector3.Distance( knotZ_last, sample_last ), FLOAT_TOLERANCE, "Sample_Spline_Segments - last sample is not equivalent to the spline's last knot." );
 			}
 
 			// 3. Spline_Length - validate that length of the spline is the sum of all segment lengths.
@@ -386,8 +386,8 @@ namespace Autodesk.Geometry3D.Tests
 			{
 				// The total length must equal the sum of the element lengths within an absolute
 				// tolerance of 0.001.
-				var segmentsLengtSum = spline.SplineElements().Select( s => s.Length ).Sum();
-				Assert.LessOrEqual( Math.Abs( length - segmentsLengtSum ), FLOAT_TOLERANCE, "Spline_Length did not match the summed length of all the subsplines." );
+				var segmentsLengthSum = spline.SplineElements().Select( s => s.Length ).Sum();
+				Assert.LessOrEqual( Math.Abs( length - segmentsLengthSum ), FLOAT_TOLERANCE, "Spline_Length did not match the summed length of all the subsplines." );
 			}
 
 			// 4. Offset_Spline - verify a basic offset case.
@@ -561,7 +561,7 @@ namespace Autodesk.Geometry3D.Tests
 		{
 			int numSamples = 500;
 			// An empty sample array must produce an empty result whatever the loop flag is.
-			var collinearSamples = ImmutableArray.ToIArray<float>( new List<float>() );
+			var emptySamples = ImmutableArray.ToIArray<float>( new List<float>() );
 			// These sets cover 0 to 1, 0 to -1, 1 to 2 and -1 to 0, so wrapping is exercised both
 			// below 0 and above 1.
 			var periodicSampleArrays = new Dictionary<string, IArray<float>>()
@@ -571,7 +571,7 @@ namespace Autodesk.Geometry3D.Tests
 				{ "positive > 1", Enumerable.Range( 0, numSamples ).Select( amt => ((float) amt) / ((float) (numSamples - 1)) ).Select( amt => 1.0f + amt ).ToIArray() },
 				{ "negative < -1", Enumerable.Range( 0, numSamples ).Select( amt => ((float) amt) / ((float) (numSamples - 1)) ).Select( amt => amt - 1.0f ).ToIArray() },
 			};
-			var points = interpFunc( collinearSamples, true );
+			var points = interpFunc( emptySamples, true );
 			Assert.AreEqual( points.Count, 0, funcName + " failure - expected no samples to be returned when no samples are given." );
 			Assert.That( periodicSampleArrays.Select( kv =>
 			{
