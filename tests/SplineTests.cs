@@ -437,16 +437,15 @@ namespace Autodesk.Geometry3D.Tests
 				var first_knots_and_controls = first_element.KnotsAndControls();
 				var expected_knotA = first_knots_and_controls.First().First();
 				var expected_knotZ = first_knots_and_controls.Last().Last();
-				// With 3 segments this gives 300 samples spread over the range 0 to 1.
-				int numSamplesPerSegment = spline.SegmentCount;
 				float segmentInterp_Length = first_element.Length;
 				Assert.LessOrEqual( Vector3.Distance( interp_fn( 0.0f ), expected_knotA ), FLOAT_TOLERANCE, "Spline_Interpolation_Function failure - point at 0.0 did not correspond to the first knot." );
 				Assert.LessOrEqual( Vector3.Distance( interp_fn( 1.0f ), expected_knotZ ), FLOAT_TOLERANCE, "Spline_Interpolation_Function failure - point at 1.0 did not correspond to the last knot." );
-				int numInterpSamples = numSamplesPerSegment * 100;
+				// With 3 segments this gives 300 samples spread over the range 0 to 1.
+				int numInterpSamples = numSegments * 100;
 				// Each sample is evaluated on its own, so a parallel select does not change the
 				// result.
-				var interpSamples = Enumerable.Range( 0, numInterpSamples ).ToIArray().ParallelSelect( i => interp_fn( ((float) i / ((float) (numInterpSamples - 1))) ) );
-				float EXPECTED_STEP_LENGTH = segmentInterp_Length / (float) numInterpSamples;
+				var interpSamples = Enumerable.Range( 0, numInterpSamples ).ToIArray().ParallelSelect( i => interp_fn( (float) i / (numInterpSamples - 1) ) );
+				float EXPECTED_STEP_LENGTH = segmentInterp_Length / numInterpSamples;
 				// The allowed error scales with the length. For an element of length 200, each
 				// step may differ from the expected step by up to 0.2.
 				double DISTANCE_ERROR_TOLERANCE = 0.001 * segmentInterp_Length; // Allow a 0.1% error in distribution.
@@ -455,7 +454,7 @@ namespace Autodesk.Geometry3D.Tests
 
 			int numSamples = 500;
 			// The step is 1/499, so the first position is exactly 0 and the last exactly 1.
-			var samplingPositions = Enumerable.Range( 0, numSamples ).Select( amt => ((float) amt) / ((float) (numSamples - 1)) ).ToIArray(); // Includes 0 and 1.
+			var samplingPositions = Enumerable.Range( 0, numSamples ).Select( amt => (float) amt / (numSamples - 1) ).ToIArray(); // Includes 0 and 1.
 			if( is_empty )
 				Assert.AreEqual( spline.Points_on_Spline( samplingPositions ).Count, 0, "Points_on_Spline failure for empty spline." );
 			else
@@ -566,10 +565,10 @@ namespace Autodesk.Geometry3D.Tests
 			// below 0 and above 1.
 			var periodicSampleArrays = new Dictionary<string, IArray<float>>()
 			{
-				{ "normal", Enumerable.Range( 0, numSamples ).Select( amt => ((float) amt) / ((float) (numSamples - 1)) ).ToIArray() },
-				{ "negative", Enumerable.Range( 0, numSamples ).Select( amt => ((float) amt) / ((float) (numSamples - 1)) ).Select( amt => -amt ).ToIArray() },
-				{ "positive > 1", Enumerable.Range( 0, numSamples ).Select( amt => ((float) amt) / ((float) (numSamples - 1)) ).Select( amt => 1.0f + amt ).ToIArray() },
-				{ "negative < -1", Enumerable.Range( 0, numSamples ).Select( amt => ((float) amt) / ((float) (numSamples - 1)) ).Select( amt => amt - 1.0f ).ToIArray() },
+				{ "normal", Enumerable.Range( 0, numSamples ).Select( amt => (float) amt / (numSamples - 1) ).ToIArray() },
+				{ "negative", Enumerable.Range( 0, numSamples ).Select( amt => (float) amt / (numSamples - 1) ).Select( amt => -amt ).ToIArray() },
+				{ "positive > 1", Enumerable.Range( 0, numSamples ).Select( amt => (float) amt / (numSamples - 1) ).Select( amt => 1.0f + amt ).ToIArray() },
+				{ "negative < -1", Enumerable.Range( 0, numSamples ).Select( amt => (float) amt / (numSamples - 1) ).Select( amt => amt - 1.0f ).ToIArray() },
 			};
 			var points = interpFunc( emptySamples, true );
 			Assert.AreEqual( points.Count, 0, funcName + " failure - expected no samples to be returned when no samples are given." );
@@ -612,9 +611,8 @@ namespace Autodesk.Geometry3D.Tests
 
 		static IArray<Spline> ArrayOfRandomSplines( int n, int maxSegments, float minCoord, float maxCoord )
 		{
-			return Enumerable.Range( 0, n ).Select( i =>
+			return Enumerable.Range( 0, n ).Select( seed =>
 			{
-				var seed = i;
 				var r = new System.Random( seed );
 				// Random.Next can return 0, and every spline needs at least one segment.
 				int numSegments = Math.Max( 1, r.Next( maxSegments ) );
