@@ -627,9 +627,8 @@ namespace Autodesk.Geometry3D.Tests
 		/// </summary>
 		static Spline RandomSpline( int numSegments, int seed, float minCoord, float maxCoord )
 		{
-			// For 3 segments this gives 4 vertices, and the lower bound keeps at least 2 vertices
-			// so that one pair exists.
-			int numVertices = Math.Max( 2, numSegments + 1 );
+			// For 3 segments this gives 4 vertices.
+			int numVertices = numSegments + 1;
 			var vertices = RandomOperations.Array_of_Random_Vectors_in_Range( seed, numVertices, new Vector3( minCoord, minCoord, minCoord ), new Vector3( maxCoord, maxCoord, maxCoord ) );
 			// Sliding pairs of consecutive vertex indices are flattened. For 5 vertices this gives
 			// 0,1,1,2,2,3,3,4.
